@@ -101,7 +101,6 @@ public class UpdateHandler : MonoBehaviour
 
         if (result == null || !result.Success)
         {
-            UpdateChecker.SetActive(false);
             if (result == null)
             {
                 yield return SetAwaitableMessage("Failed to get response from server", 5);

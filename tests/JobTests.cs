@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using System.Net;
 using System.Net.Sockets;
 using UnityEngine;
 using UnityEngine.UI;
@@ -17,13 +18,12 @@ public class JobTests
 
     static string StartGitHost()
     {
-        var free = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start();
-        var port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
-        string[] args = [Served, $"http://127.0.0.1:{port}/"];
-        new Thread(() => GitHost.Main(args)) { IsBackground = true }.Start();
-        Until(() => { try { new TcpClient("127.0.0.1", port).Dispose(); return true; } catch (SocketException) { return false; } });
+        var (listener, root) = (GitHost.Listen($"http://127.0.0.1:{port}/"), Served);
+        new Thread(() => GitHost.Serve(listener, root)) { IsBackground = true }.Start();
         return $"http://127.0.0.1:{port}";
     }
 
@@ -75,11 +75,16 @@ public class JobTests
     [Fact]
     public void StartShowsTheCheckerThenEachFailedCheckAndEnds()
     {
-        Environment.SetEnvironmentVariable("WEB_REDIRECT", "https://=http://127.0.0.1:1/");
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        Environment.SetEnvironmentVariable("WEB_REDIRECT", $"https://api.github.com=http://127.0.0.1:1 https://git.translation-host.example=http://{silent.LocalEndpoint}");
         var handler = Start();
         Assert.NotNull(Wait("Checker/Settings"));
         Assert.Equal("Failed to check for update!\nError: No response from https://api.github.com/repos/Calrovia/KF3TL/branches/main", Text(Content));
         Click(Message);
+        for (var i = 0; i < 10; i++) Engine.Frame(0.1f);
+        Assert.NotNull(Shown("Checker"));
+        silent.Stop();
         Assert.EndsWith(UpdateHandler.REPO_DEFAULT + "/branches/master", Text(Content));
         Click(Message);
         Assert.True(Until(() => handler == null));

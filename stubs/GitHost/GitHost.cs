@@ -10,16 +10,23 @@ using System.Text.RegularExpressions;
 
 public static class GitHost
 {
-    public static void Main(string[] args)
+    public static void Main(string[] args) => Serve(Listen(args[1]), args[0]);
+
+    public static HttpListener Listen(string prefix)
     {
         var listener = new HttpListener();
-        listener.Prefixes.Add(args[1]);
+        listener.Prefixes.Add(prefix);
         listener.Start();
+        return listener;
+    }
+
+    public static void Serve(HttpListener listener, string root)
+    {
         while (true)
         {
             var context = listener.GetContext();
             var m = Regex.Match(context.Request.Url.AbsolutePath, @"^/(api/v1/)?repos/([^/]+)/([^/]+)/(branches|zipball|archive)/([^/]+?)(\.zip)?$");
-            var folder = Path.Combine(args[0], m.Groups[2].Value, m.Groups[3].Value, m.Groups[5].Value);
+            var folder = Path.Combine(root, m.Groups[2].Value, m.Groups[3].Value, m.Groups[5].Value);
             var gitea = m.Groups[1].Success;
             var kind = m.Groups[4].Value;
             if (m.Success && Directory.Exists(folder) && m.Groups[6].Success == (kind == "archive") && (kind == "branches" || kind == (gitea ? "archive" : "zipball")))

@@ -160,9 +160,9 @@ public class MonoBehaviour : Component
                 else
                 {
                     var frame = Time.frameCount;
-                    var end = Time.time + (top.Current as WaitForSeconds)?.seconds;
-                    var operation = top.Current as AsyncOperation;
-                    routines.Add((stack, () => end == null ? operation?.isDone ?? Time.frameCount > frame : Time.time >= end));
+                    var end = Time.time + ((top.Current as WaitForSeconds)?.seconds ?? 0);
+                    Func<bool> ready = top.Current is AsyncOperation operation ? () => operation.isDone : () => Time.frameCount > frame && Time.time >= end;
+                    routines.Add((stack, ready));
                     return;
                 }
             }
