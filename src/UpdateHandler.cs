@@ -150,6 +150,7 @@ public class UpdateHandler : MonoBehaviour
         if (bytes == null || bytes.Length == 0)
         {
             yield return SetAwaitableMessage("Failed to download the update!\nDownload new version from https://github.com/Calrovia/KF3TL", 15);
+            onComplete?.Invoke();
             yield break;
         }
         string path = Application.dataPath + "/../KF3TL.zip";
@@ -224,6 +225,7 @@ public class UpdateHandler : MonoBehaviour
         if (bytes == null || bytes.Length == 0)
         {
             yield return SetAwaitableMessage("Failed to download the update!\nCheck your settings.", 5);
+            onComplete?.Invoke();
             yield break;
         }
         try
@@ -250,7 +252,7 @@ public class UpdateHandler : MonoBehaviour
         }
         catch (Exception ex)
         {
-            Instantiate(PanelMessage, transform).Init("Failed to install the update!\nError:" + ex.Message, 5);
+            Instantiate(PanelMessage, transform).Init("Failed to install the update!\nError:" + ex.Message, 5).OnFinishedAction = onComplete;
             yield break;
         }
         PlayerPrefs.SetString(TRANSLATION_VER, version);
@@ -333,6 +335,7 @@ public class UpdateHandler : MonoBehaviour
         {
             callback.Invoke(www.downloadHandler.data);
         }
+        www.Dispose();
     }
 #pragma warning restore CA2000
 
@@ -349,6 +352,7 @@ public class UpdateHandler : MonoBehaviour
         {
             callback.Invoke(www.downloadHandler.text);
         }
+        www.Dispose();
     }
 
     [Serializable]

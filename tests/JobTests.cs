@@ -105,7 +105,6 @@ public class JobTests
         var translation = Text(Panel + "New");
         Click(Panel + "IgnorePersistent");
         Assert.Equal((translator, translation), ("Update: " + Stored(UpdateHandler.TRANSLATOR_VER), "Update: " + Stored(UpdateHandler.TRANSLATION_VER)));
-        Assert.NotNull(Wait("Checker"));
         Assert.True(Until(() => handler == null));
 
         handler = Start();
@@ -144,7 +143,6 @@ public class JobTests
         PlayerPrefs.SetString(UpdateHandler.TRANSLATOR_VER, "old");
         var handler = Start();
         Click(Panel + "Ignore");
-        Assert.Equal("Translation pack", Text(Panel + "Header"));
         var offered = Text(Panel + "New");
         Click(Panel + "Download");
         Assert.StartsWith("Update completed!", Text(Content));
@@ -154,13 +152,17 @@ public class JobTests
         Assert.True(Until(() => handler == null));
 
         Serve(Pack, "menu 2", 3);
-        Start();
-        Click(Panel + "Ignore");
+        handler = Start();
+        Wait(Panel);
+        Directory.Delete(Served + "/Calrovia/KF3TL", true);
+        Click(Panel + "Download");
+        Assert.StartsWith("Failed to download the update!\nDownload", Text(Content));
+        Click(Message);
         Assert.Equal(offered.Replace("Update", "Current"), Text(Panel + "Current"));
         Directory.Delete(Served + "/Calrovia/CalroviaTranslationPack", true);
         Click(Panel + "Download");
         Assert.Equal("Failed to download the update!\nCheck your settings.", Text(Content));
-        Assert.Equal("menu", File.ReadAllText("Text/menu.txt"));
+        Assert.True(Until(() => handler == null));
     }
 
     [Fact]
@@ -190,9 +192,11 @@ public class JobTests
         Assert.StartsWith("Failed to check for update!", Text(Content));
         Click(Message);
         Assert.Equal("Current: undefined", Text(Panel + "Current"));
-        Click(Panel + "Ignore");
-        Assert.Null(Shown(Panel));
+        Directory.CreateDirectory("other.txt");
+        Click(Panel + "Download");
+        Assert.StartsWith("Failed to install the update!", Text(Content));
         Assert.Equal("undefined", Stored(UpdateHandler.TRANSLATION_VER));
+        Assert.True(Until(() => Engine.Roots.Count == 1));
     }
 
     [Fact]

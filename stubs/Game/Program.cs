@@ -1,6 +1,6 @@
 // Stand-in for the game with BepInEx's loader: adds each [BepInPlugin] type of the plug-in to a new GameObject and
-// runs frames until the plug-in's objects are gone, printing the screen when it changes. A stdin line "path" clicks
-// that button; "path value" chooses a dropdown value or types into a field; each waits until its object is shown.
+// runs frames until the plug-in's objects are gone, printing the screen when it changes. README tells its stdin lines,
+// each run once its object is shown.
 using System.Collections.Concurrent;
 using System.Reflection;
 using System.Text;

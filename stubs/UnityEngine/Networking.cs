@@ -19,6 +19,8 @@ public class UnityWebRequest
 
     public static UnityWebRequest Get(string uri) => new UnityWebRequest { url = uri };
 
+    public void Dispose() => downloadHandler = null;
+
     public AsyncOperation SendWebRequest()
     {
         var operation = new AsyncOperation();
