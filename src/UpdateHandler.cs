@@ -44,14 +44,13 @@ public class UpdateHandler : MonoBehaviour
     {
         Assembly assembly = Assembly.GetExecutingAssembly();
         fileName = assembly.GetName().Name + "." + fileName;
-        byte[] result = new byte[0];
+        byte[] result;
         using (Stream stream = assembly.GetManifestResourceStream(fileName))
         {
             if (stream == null)
                 return null;
-            byte[] buffer = new byte[stream.Length];
-            stream.Read(buffer, 0, buffer.Length);
-            result = buffer;
+            result = new byte[stream.Length];
+            stream.Read(result, 0, result.Length);
         }
         Console.WriteLine(result.Length);
         return result;
@@ -274,7 +273,7 @@ public class UpdateHandler : MonoBehaviour
                     throw new Exception("No response from " + url);
                 }
                 result = new BranchCheckResult();
-                BranchInfo info = (JObject.Parse(json)).ToObject<BranchInfo>();
+                BranchInfo info = JObject.Parse(json).ToObject<BranchInfo>();
                 result.Version = info.commit.timestamp ?? info.commit.commit.author.date;
 
                 result.Success = true;
