@@ -22,8 +22,8 @@ public class JobTests
         free.Start();
         var port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
-        var (listener, root) = (GitHost.Listen($"http://127.0.0.1:{port}/"), Served);
-        new Thread(() => GitHost.Serve(listener, root)) { IsBackground = true }.Start();
+        var listener = GitHost.Listen($"http://127.0.0.1:{port}/");
+        new Thread(() => GitHost.Serve(listener, Served)) { IsBackground = true }.Start();
         return $"http://127.0.0.1:{port}";
     }
 
